@@ -12,3 +12,16 @@ public enum SessionState
     Working,
     NeedsYou,
 }
+
+/// <summary>The words shown beside a session.</summary>
+public static class SessionStateExtensions
+{
+    public static string Label(this SessionState state) => state switch
+    {
+        SessionState.Done => "Done",
+        SessionState.Failed => "Failed",
+        SessionState.Working => "Working",
+        SessionState.NeedsYou => "Waiting for you",
+        _ => "Idle",
+    };
+}
