@@ -1,6 +1,8 @@
 /*
- * A scheduler for tests: posts run at once, and timers fire only when the test moves the clock on.
+ * A scheduler for tests: posts wait until the test runs them on its own thread, as the app's UI
+ * thread would, and timers fire only when the test moves the clock on.
  */
+using System.Collections.Concurrent;
 using Perch.Core;
 
 namespace Perch.Tests;
@@ -10,9 +12,17 @@ internal sealed class ManualScheduler : IScheduler
 {
     private readonly List<(DateTime Due, Action Action, Timer Handle)> _timers = new();
 
+    private readonly BlockingCollection<Action> _posted = new();
     private DateTime _now;
 
-    public void Post(Action action) => action();
+    public void Post(Action action) => _posted.Add(action);
+
+    /// <summary>Waits for the next posted action and runs it here.</summary>
+    public void RunPosted()
+    {
+        Assert.True(_posted.TryTake(out var action, TimeSpan.FromSeconds(30)), "nothing was posted");
+        action();
+    }
 
     public IDisposable After(TimeSpan delay, Action action)
     {
