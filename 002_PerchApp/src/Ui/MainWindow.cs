@@ -368,8 +368,8 @@ internal sealed class MainWindow : Window
         var tiles = new UniformGridLite(3, 12);
         // Finished and approved counts come from Stats for today; the third tile counts sessions
         // in the store right now.
-        tiles.Add(Tile(_c.Stats.Today(Stats.Kind.Finished), "tasks finished today"));
-        tiles.Add(Tile(_c.Stats.Today(Stats.Kind.Approved), "approved from the pill"));
+        tiles.Add(Tile(_c.Stats.Today(Stats.Kind.TasksDone), "tasks finished today"));
+        tiles.Add(Tile(_c.Stats.Today(Stats.Kind.Approvals), "approved from the pill"));
         tiles.Add(Tile(store.SortedSessions.Count, "agents running now"));
         page.Children.Add(tiles.Panel);
 
@@ -441,7 +441,7 @@ internal sealed class MainWindow : Window
 
         var meta = Theme.Row(12,
             Centered(Theme.Text(Ago(s.UpdatedAt), 12, Theme.Graphite)),
-            Centered(Theme.Text(s.State.Label(), 12, Theme.StateColor(s.State), FontWeights.SemiBold)));
+            Centered(Theme.Text(s.State.Label(), 12, Theme.StateColor(s.State, onDark: false), FontWeights.SemiBold)));
         AddCell(grid, 2, meta);
         return grid;
     }

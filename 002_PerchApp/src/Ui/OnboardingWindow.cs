@@ -144,7 +144,7 @@ internal sealed class OnboardingWindow : Window
     private UIElement HelloStep()
     {
         Footer(back: false, skip: null, next: "Let's go", onNext: () => GoTo(1));
-        var pet = Theme.Pet(PetMood.Resting, 96);
+        var pet = Theme.Pet(PetMood.Idle, 96);
         pet.HorizontalAlignment = HorizontalAlignment.Left;
         return Theme.Column(16, pet,
             Theme.Heading("Hi, I'm Perch.", 30),

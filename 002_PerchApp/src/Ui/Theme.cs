@@ -63,14 +63,14 @@ internal static class Theme
     }
 
     /// <summary>
-    /// Only NeedsYou and Done change with the background; Running and Failed are the same on both,
+    /// Only NeedsYou and Done change with the background; Working and Failed are the same on both,
     /// and any other state falls to Smoke or Graphite. Example: StateColor(Done, onDark: false)
     /// gives DoneOnLight, while StateColor(Done, onDark: true) gives Lime.
     /// </summary>
     public static SolidColorBrush StateColor(SessionState s, bool onDark) => s switch
     {
         SessionState.NeedsYou => onDark ? Lemon : NeedsYouOnLight,
-        SessionState.Running => Violet,
+        SessionState.Working => Violet,
         SessionState.Done => onDark ? Lime : DoneOnLight,
         SessionState.Failed => Hot,
         _ => onDark ? Smoke : Graphite,
@@ -82,7 +82,7 @@ internal static class Theme
     public static SolidColorBrush StateDot(SessionState s) => s switch
     {
         SessionState.NeedsYou => Lemon,
-        SessionState.Running => Violet,
+        SessionState.Working => Violet,
         SessionState.Done => Lime,
         SessionState.Failed => Hot,
         _ => Smoke,
