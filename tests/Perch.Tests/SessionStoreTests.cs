@@ -147,7 +147,8 @@ public sealed class SessionStoreTests : IDisposable
     {
         _store.Settings.ApprovalWaitSeconds = 60;
         var answers = new List<ApprovalDecision>();
-        _store.RequestApproval(Permission(), answers.Add);
+        _store.RequestApproval(Ev("PermissionRequest", new JsonObject { ["tool_input"] = new JsonObject { ["query"] = "x" } }), answers.Add);
+        Assert.Equal(("a tool", "{\"query\":\"x\"}"), (_store.Approvals[0].Tool, _store.Approvals[0].Detail));
         _scheduler.Advance(TimeSpan.FromSeconds(59));
         Assert.Empty(answers);
         _scheduler.Advance(TimeSpan.FromSeconds(1));
