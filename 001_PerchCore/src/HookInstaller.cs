@@ -191,8 +191,14 @@ public sealed class HookInstaller
         if (File.Exists(file))
         {
             Directory.CreateDirectory(_paths.BackupsDir);
-            var name = $"{agent.Id()}-{Path.GetFileNameWithoutExtension(file)}-{DateTime.Now:yyyyMMdd-HHmmss-fff}.json";
-            File.Copy(file, Path.Combine(_paths.BackupsDir, name), overwrite: true);
+            // A stamp that is taken already moves on a millisecond, so no backup replaces an earlier one.
+            var stamp = DateTime.Now;
+            string backup;
+            while (File.Exists(backup = Path.Combine(_paths.BackupsDir, $"{agent.Id()}-{Path.GetFileNameWithoutExtension(file)}-{stamp:yyyyMMdd-HHmmss-fff}.json")))
+            {
+                stamp = stamp.AddMilliseconds(1);
+            }
+            File.Copy(file, backup);
         }
     }
 
