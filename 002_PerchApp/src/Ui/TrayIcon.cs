@@ -135,7 +135,7 @@ internal sealed class TrayIcon : IDisposable
 
         try
         {
-            var stream = System.Windows.Application
+            using var stream = System.Windows.Application
                 .GetResourceStream(new Uri("pack://application:,,,/Assets/Pet/pet-" + Theme.SpriteName(mood) + ".png", UriKind.Absolute))?.Stream;
             // A missing resource falls back without caching, so the sprite is tried again on a
             // later mood change.
