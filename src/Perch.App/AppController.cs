@@ -338,7 +338,7 @@ internal sealed class AppController
         _onboarding?.Refresh();
     }
 
-    // MARK: - F9: update check
+    // MARK: - update check
 
     private static readonly System.Net.Http.HttpClient Http = new()
     {
