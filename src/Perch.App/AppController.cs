@@ -418,7 +418,7 @@ internal sealed class DispatcherScheduler : IScheduler
     /// thread without waiting for it.
     /// </summary>
     public void Post(Action action) =>
-        _dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => action()));
+        _dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, action);
 
     public IDisposable After(TimeSpan delay, Action action)
     {

@@ -78,7 +78,7 @@ public static class Program
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Log.Error($"fatal: {e.ExceptionObject}");
 
         var controller = new AppController(app, paths, args.Contains("--background"));
-        // A timeout of -1 waits forever, and executeOnlyOnce false re-arms the wait after each
+        // Timeout.Infinite waits forever, and executeOnlyOnce false re-arms the wait after each
         // signal, so every later launch shows the window; the callback runs on a pool thread,
         // hence BeginInvoke.
         var wait = ThreadPool.RegisterWaitForSingleObject(
@@ -87,7 +87,7 @@ public static class Program
                 System.Windows.Threading.DispatcherPriority.Normal,
                 (Action)(() => controller.ShowMainWindow())),
             null,
-            -1,
+            Timeout.Infinite,
             false);
         app.Startup += (_, _) => controller.Start();
         app.Exit += (_, _) => controller.Stop();

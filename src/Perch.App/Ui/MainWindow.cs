@@ -261,10 +261,10 @@ internal sealed class MainWindow : Window
         _sideSummary.Text = _c.Store.SummaryLine;
         _page.Content = _current switch
         {
-            MainPage.Agents => (UIElement)AgentsPage(),
+            MainPage.Agents => AgentsPage(),
             MainPage.Pill => PillPage(),
             MainPage.Voice => VoicePage(),
-            MainPage.About => (UIElement)AboutPage(),
+            MainPage.About => AboutPage(),
             _ => HomePage()
         };
     }

@@ -228,7 +228,7 @@ internal static class Theme
         // places it 3px toward the lower right.
         b.Effect = new System.Windows.Media.Effects.DropShadowEffect
         {
-            Color = Color.FromRgb(27, 16, 53), BlurRadius = 0, ShadowDepth = 3, Direction = 315, Opacity = 1,
+            Color = Deep.Color, BlurRadius = 0, ShadowDepth = 3, Direction = 315, Opacity = 1,
         };
         return b;
     }
