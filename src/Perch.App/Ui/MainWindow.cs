@@ -490,24 +490,24 @@ internal sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// A null detectedOn means a "coming soon" chip: no dot, muted text, a lighter border and the
+    /// A null installed flag means a "coming soon" chip: no dot, muted text, a lighter border and the
     /// paper background. True or false draws a green or grey dot. A corner radius of 999 fully
     /// rounds the ends at any chip height.
     /// </summary>
-    private static UIElement Chip(string text, bool? detectedOn)
+    private static UIElement Chip(string text, bool? installed)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal };
-        if (detectedOn != null)
-            content.Children.Add(Spaced(Theme.Square(detectedOn.Value ? Theme.Lime : Theme.Hex("#C9C9CF"), 7), new Thickness(0, 0, 7, 0)));
-        content.Children.Add(Theme.Text(text, 12.5, detectedOn == null ? Theme.Smoke : Theme.Ink));
+        if (installed != null)
+            content.Children.Add(Spaced(Theme.Square(installed.Value ? Theme.Lime : Theme.Hex("#C9C9CF"), 7), new Thickness(0, 0, 7, 0)));
+        content.Children.Add(Theme.Text(text, 12.5, installed == null ? Theme.Smoke : Theme.Ink));
         return new Border
         {
-            BorderBrush = detectedOn == null ? Theme.Hex("#D7D9DE") : Theme.Line,
+            BorderBrush = installed == null ? Theme.Hex("#D7D9DE") : Theme.Line,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(999),
             Padding = new Thickness(11, 5, 12, 5),
             Margin = new Thickness(0, 0, 8, 8),
-            Background = detectedOn == null ? Theme.Paper : Theme.Hex("#FAFAFB"),
+            Background = installed == null ? Theme.Paper : Theme.Hex("#FAFAFB"),
             Child = content
         };
     }

@@ -39,9 +39,9 @@ internal sealed class TrayIcon : IDisposable
         // Disabled so it reads as a status line; Refresh writes the summary into it.
         _header = new System.Windows.Forms.ToolStripMenuItem("Perch") { Enabled = false };
 
-        var openLauncher = new System.Windows.Forms.ToolStripMenuItem("Open Perch", null, (_, _) => _c.ShowMainWindow(MainPage.Home));
-        openLauncher.Font = new System.Drawing.Font(openLauncher.Font, System.Drawing.FontStyle.Bold);
-        var open = new System.Windows.Forms.ToolStripMenuItem("Settings", null, (_, _) => _c.ShowMainWindow(MainPage.Pill));
+        var openPerch = new System.Windows.Forms.ToolStripMenuItem("Open Perch", null, (_, _) => _c.ShowMainWindow(MainPage.Home));
+        openPerch.Font = new System.Drawing.Font(openPerch.Font, System.Drawing.FontStyle.Bold);
+        var settings = new System.Windows.Forms.ToolStripMenuItem("Settings", null, (_, _) => _c.ShowMainWindow(MainPage.Pill));
         // The setting is flipped in place before SettingsChanged is called; the check mark itself
         // is redrawn by Refresh when the menu next opens.
         _approve = new System.Windows.Forms.ToolStripMenuItem("Answer approvals from the pill", null,
@@ -60,7 +60,7 @@ internal sealed class TrayIcon : IDisposable
         menu.Items.AddRange(
         [
             _header, new System.Windows.Forms.ToolStripSeparator(),
-            openLauncher, open, new System.Windows.Forms.ToolStripSeparator(),
+            openPerch, settings, new System.Windows.Forms.ToolStripSeparator(),
             _approve, _startup, new System.Windows.Forms.ToolStripSeparator(),
             demo, updates, new System.Windows.Forms.ToolStripSeparator(),
             quit,
